@@ -29,8 +29,10 @@ levantar() {
     mkdir -p "$RUN"
     compilar
     # MariaDB y el esquema (idempotente)
-    service mariadb start >/dev/null 2>&1 || mysqld_safe >/dev/null 2>&1 &
-    for i in $(seq 30); do mariadb -u root -e 'select 1' >/dev/null 2>&1 && break; sleep 1; done
+    if ! mariadb -u root -e 'select 1' >/dev/null 2>&1; then
+        service mariadb start >/dev/null
+        touch "$RUN/mariadb.iniciada"
+    fi
     mariadb -u root < src/Database/garbeLix.sql
     # sustituto de SQL Server en 127.0.0.1:1433
     dotnet "$RUN/sqlserver/SqlServer.dll" >"$RUN/sqlserver.log" 2>&1 &
@@ -38,7 +40,7 @@ levantar() {
     # sitio: fastcgi-mono-server4 detras de nginx
     fastcgi-mono-server4 /applications=/:"$RAIZ/src" /socket=tcp:127.0.0.1:9000 >"$RUN/fastcgi.log" 2>&1 &
     echo $! > "$RUN/fastcgi.pid"
-    sed -e "s|@PUERTO@|$PUERTO|" -e "s|@RAIZ@|$RAIZ/src|" -e "s|@RUN@|$RUN|g" .ci/nginx.conf > "$RUN/nginx.conf"
+    sed -e "s|@PUERTO@|$PUERTO|" -e "s|@RAIZ@|$RAIZ/src|" -e "s|@RUN@|$RUN|g" nginx.conf > "$RUN/nginx.conf"
     nginx -c "$RUN/nginx.conf" -p "$RUN"
     for i in $(seq 120); do curl -sf -o /dev/null "http://127.0.0.1:$PUERTO/" && break; sleep 1; done
 }
@@ -49,6 +51,10 @@ detener() {
         [ -f "$RUN/$f.pid" ] && kill "$(cat "$RUN/$f.pid")" 2>/dev/null || true
     done
     rm -f "$RUN"/*.pid
+    if [ -f "$RUN/mariadb.iniciada" ]; then
+        service mariadb stop >/dev/null || true
+        rm -f "$RUN/mariadb.iniciada"
+    fi
 }
 
 case "${1:-}" in
