@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # run.sh setup | test | start
-#   setup: instala lo que falta (mono, fastcgi-mono-server4, nginx, mariadb)
+#   setup: instala lo que falta (mono, fastcgi-mono-server4, nginx, mariadb, curl)
 #   test:  compila, levanta MariaDB, el sustituto de SQL Server y el sitio, corre las pruebas y detiene todo
 #   start: compila y levanta lo mismo, y sirve hasta Ctrl+C
 set -euo pipefail
@@ -11,7 +11,7 @@ RUN=${RUN:-/tmp/garbeLix-run}
 
 setup() {
     local faltan=()
-    for p in mono-devel mono-fastcgi-server4 nginx-light mariadb-server; do
+    for p in mono-devel mono-fastcgi-server4 nginx-light mariadb-server curl; do
         dpkg -s "$p" >/dev/null 2>&1 || faltan+=("$p")
     done
     if [ ${#faltan[@]} -gt 0 ]; then
@@ -66,6 +66,7 @@ case "${1:-}" in
         ;;
     start)
         trap detener EXIT
+        trap 'exit 130' INT TERM
         levantar
         echo "garbeLix: http://127.0.0.1:$PUERTO/ (Ctrl+C para detener)"
         wait
