@@ -18,6 +18,11 @@ public class AccesoTests
         var traces = Servicio.Sql("SELECT Comando FROM logTraceAplicacion WHERE Usuario = @v0 AND Bit_Error = 0", op.Usuario);
         Assert.Equal(2, traces.Count(t => (string)t[0] == "exec CrearSesion_pUP 1, 'E1'"));
         Assert.Equal(2, traces.Count(t => ((string)t[0]).StartsWith("exec cnxSesion_pUP 'M', 0, 1, 0, 'E1', 'Pruebas'")));
+
+        // una clave con ';' es solo la clave: el comando se graba con el login del operador
+        var conPuntoYComa = Servicio.NuevoOperador("Cla;ve");
+        Assert.StartsWith("{", await Servicio.Post("Acceso/CrearSesion_pUP", conPuntoYComa));
+        Assert.Single(Servicio.Sql("SELECT 1 FROM cnxSesionComando WHERE Usuario = @v0 AND Bit_Error = 0", conPuntoYComa.Usuario));
     }
 
     [Fact]

@@ -59,9 +59,9 @@ static class Servicio
     }
 
     /// <summary>Un login de operador nuevo con el rol operador.</summary>
-    public static Operador NuevoOperador()
+    public static Operador NuevoOperador(string clave = "Clave")
     {
-        var op = new Operador("op" + Guid.NewGuid().ToString("N")[..10], "Clave" + Random.Shared.Next());
+        var op = new Operador("op" + Guid.NewGuid().ToString("N")[..10], clave + Random.Shared.Next());
         Sql($"CREATE USER '{op.Usuario}'@'localhost' IDENTIFIED BY @v0", op.Clave);
         Sql($"GRANT operador TO '{op.Usuario}'@'localhost'");
         Sql($"SET DEFAULT ROLE operador FOR '{op.Usuario}'@'localhost'");

@@ -44,9 +44,7 @@ namespace garbeLix.Clases
             SqlConnection sqlConn = new SqlConnection();
             clsStoredProcedure stpr = new clsStoredProcedure(sqlConn);
             CCryptorEngine encriptador = new CCryptorEngine();
-            // Built by concatenation, so a user name or password containing ';' changes the
-            // connection string.
-            string StrConnString = "server=" + lservidor + ";database=" + lbasedatos + ";uid=" + pUsuario + ";pwd=" + pClave;
+            string StrConnString = new SqlConnectionStringBuilder { DataSource = lservidor, InitialCatalog = lbasedatos, UserID = pUsuario ?? string.Empty, Password = pClave ?? string.Empty }.ConnectionString;
             String lencriptar = System.Configuration.ConfigurationManager.AppSettings["Encriptar"].ToString();
             int p_Encriptar = 0;
             // Only the exact value "SI" enables encryption; any other value, including "si",
@@ -301,9 +299,7 @@ namespace garbeLix.Clases
                     try
                     {
                         System.IO.StreamWriter sW = new System.IO.StreamWriter(linfo_file.ToString(), true);
-                        // "hh" is the 12-hour clock without AM/PM, so 09:00 and 21:00 print the
-                        // same.
-                        String lFechahoy = String.Format("{0:dd}/{0:MM}/{0:yyyy} {0:hh}:{0:mm}:{0:ss}", DateTime.Now);
+                        String lFechahoy = String.Format("{0:dd}/{0:MM}/{0:yyyy} {0:HH}:{0:mm}:{0:ss}", DateTime.Now);
                         String lcadena = String.Format("{0}\t\t{1}\t\t{2}", lcomando, "-->", lFechahoy);
                         sW.WriteLine(lcadena);
                         sW.Close();
@@ -325,7 +321,7 @@ namespace garbeLix.Clases
                     // Joined without a separator, so "ruta_archivos" must end with a backslash.
                     String lruta_completa_error = lruta_archivo_error + larchivo_error;
                     System.IO.StreamWriter sW = new System.IO.StreamWriter(lruta_completa_error.ToString(), true);
-                    String lFechahoy = String.Format("{0:dd}/{0:MM}/{0:yyyy} {0:hh}:{0:mm}:{0:ss}", DateTime.Now);
+                    String lFechahoy = String.Format("{0:dd}/{0:MM}/{0:yyyy} {0:HH}:{0:mm}:{0:ss}", DateTime.Now);
                     String lcadena = String.Format("{0}\t\t{1}\t\t{2}", Ex.Message, "-->", lFechahoy);
                     sW.WriteLine(lcadena);
                     sW.Close();
@@ -367,7 +363,7 @@ namespace garbeLix.Clases
                     try
                     {
                         System.IO.StreamWriter sW = new System.IO.StreamWriter(linfo_file.ToString(), true);
-                        String lFechahoy = String.Format("{0:dd}/{0:MM}/{0:yyyy} {0:hh}:{0:mm}:{0:ss}", DateTime.Now);
+                        String lFechahoy = String.Format("{0:dd}/{0:MM}/{0:yyyy} {0:HH}:{0:mm}:{0:ss}", DateTime.Now);
                         String lcadena = String.Format("{0}\t\t{1}\t\t{2}", lcomando, "-->", lFechahoy);
                         sW.WriteLine(lcadena);
                         sW.Close();
@@ -388,7 +384,7 @@ namespace garbeLix.Clases
 
                     String lruta_completa_error = lruta_archivo_error + larchivo_error;
                     System.IO.StreamWriter sW = new System.IO.StreamWriter(lruta_completa_error.ToString(), true);
-                    String lFechahoy = String.Format("{0:dd}/{0:MM}/{0:yyyy} {0:hh}:{0:mm}:{0:ss}", DateTime.Now);
+                    String lFechahoy = String.Format("{0:dd}/{0:MM}/{0:yyyy} {0:HH}:{0:mm}:{0:ss}", DateTime.Now);
                     String lcadena = String.Format("{0}\t\t{1}\t\t{2}", Ex.Message, "-->", lFechahoy);
                     sW.WriteLine(lcadena);
                     sW.Close();
@@ -429,7 +425,7 @@ namespace garbeLix.Clases
                     try
                     {
                         System.IO.StreamWriter sW = new System.IO.StreamWriter(lArchivoError.ToString(), true);
-                        sW.WriteLine(String.Format("{0:dd}/{0:MM}/{0:yyyy} {0:hh}:{0:mm}:{0:ss}\t{1}", DateTime.Now, pError));
+                        sW.WriteLine(String.Format("{0:dd}/{0:MM}/{0:yyyy} {0:HH}:{0:mm}:{0:ss}\t{1}", DateTime.Now, pError));
                         sW.Close();
                         sW = null;
                     }
@@ -449,7 +445,7 @@ namespace garbeLix.Clases
 
                     String lruta_completa_error = lruta_archivo_error + larchivo_error;
                     System.IO.StreamWriter sW = new System.IO.StreamWriter(lruta_completa_error.ToString(), true);
-                    String lFechahoy = String.Format("{0:dd}/{0:MM}/{0:yyyy} {0:hh}:{0:mm}:{0:ss}", DateTime.Now);
+                    String lFechahoy = String.Format("{0:dd}/{0:MM}/{0:yyyy} {0:HH}:{0:mm}:{0:ss}", DateTime.Now);
                     String lcadena = String.Format("{0}\t\t{1}\t\t{2}", Ex.Message, "-->", lFechahoy);
                     sW.WriteLine(lcadena);
                     sW.Close();

@@ -22,7 +22,7 @@ namespace garbeLix.Controllers
             }
             catch (Exception ex)
             {
-                valres = ex.Message;
+                valres = "ERROR[" + ex.Message + "]";
             }
             
             return Ok(valres);
@@ -42,7 +42,7 @@ namespace garbeLix.Controllers
             }
             catch (Exception ex)
             {
-                valres = ex.Message;
+                valres = "ERROR[" + ex.Message + "]";
             }
 
             return Ok(valres);

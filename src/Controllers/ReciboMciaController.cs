@@ -22,7 +22,7 @@ namespace garbeLix.Controllers
             }
             catch (Exception ex)
             {
-                valres = ex.Message;
+                valres = "ERROR[" + ex.Message + "]";
             }
 
             return Ok(valres);
@@ -42,7 +42,7 @@ namespace garbeLix.Controllers
             }
             catch (Exception ex)
             {
-                valres = ex.Message;
+                valres = "ERROR[" + ex.Message + "]";
             }
 
             return Ok(valres);
@@ -63,7 +63,7 @@ namespace garbeLix.Controllers
             }
             catch (Exception ex)
             {
-                valres = ex.Message;
+                valres = "ERROR[" + ex.Message + "]";
             }
 
             return Ok(valres);
@@ -82,7 +82,7 @@ namespace garbeLix.Controllers
             }
             catch (Exception ex)
             {
-                valres = ex.Message;
+                valres = "ERROR[" + ex.Message + "]";
             }
 
             return Ok(valres);
@@ -102,7 +102,7 @@ namespace garbeLix.Controllers
             }
             catch (Exception ex)
             {
-                valres = ex.Message;
+                valres = "ERROR[" + ex.Message + "]";
             }
 
             return Ok(valres);
@@ -122,7 +122,7 @@ namespace garbeLix.Controllers
             }
             catch (Exception ex)
             {
-                valres = ex.Message;
+                valres = "ERROR[" + ex.Message + "]";
             }
 
             return Ok(valres);
@@ -143,7 +143,7 @@ namespace garbeLix.Controllers
             }
             catch (Exception ex)
             {
-                valres = ex.Message;
+                valres = "ERROR[" + ex.Message + "]";
             }
 
             return Ok(valres);
@@ -164,7 +164,7 @@ namespace garbeLix.Controllers
             }
             catch (Exception ex)
             {
-                valres = ex.Message;
+                valres = "ERROR[" + ex.Message + "]";
             }
 
             return Ok(valres);
