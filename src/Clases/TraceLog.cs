@@ -40,7 +40,6 @@ namespace garbeLix.Clases
         int pId_Usuario, String pDesc_Comando, String pDesc_Error, int pBit_Error)
         {
             string mensajeError = String.Empty;
-            DataSet dsOBJETO = new DataSet();
             SqlConnection sqlConn = new SqlConnection();
             clsStoredProcedure stpr = new clsStoredProcedure(sqlConn);
             CCryptorEngine encriptador = new CCryptorEngine();
@@ -298,7 +297,7 @@ namespace garbeLix.Clases
 
                     try
                     {
-                        System.IO.StreamWriter sW = new System.IO.StreamWriter(linfo_file.ToString(), true);
+                        System.IO.StreamWriter sW = new System.IO.StreamWriter(linfo_file, true);
                         String lFechahoy = String.Format("{0:dd}/{0:MM}/{0:yyyy} {0:HH}:{0:mm}:{0:ss}", DateTime.Now);
                         String lcadena = String.Format("{0}\t\t{1}\t\t{2}", lcomando, "-->", lFechahoy);
                         sW.WriteLine(lcadena);
@@ -320,7 +319,7 @@ namespace garbeLix.Clases
 
                     // Joined without a separator, so "ruta_archivos" must end with a backslash.
                     String lruta_completa_error = lruta_archivo_error + larchivo_error;
-                    System.IO.StreamWriter sW = new System.IO.StreamWriter(lruta_completa_error.ToString(), true);
+                    System.IO.StreamWriter sW = new System.IO.StreamWriter(lruta_completa_error, true);
                     String lFechahoy = String.Format("{0:dd}/{0:MM}/{0:yyyy} {0:HH}:{0:mm}:{0:ss}", DateTime.Now);
                     String lcadena = String.Format("{0}\t\t{1}\t\t{2}", Ex.Message, "-->", lFechahoy);
                     sW.WriteLine(lcadena);
@@ -362,7 +361,7 @@ namespace garbeLix.Clases
 
                     try
                     {
-                        System.IO.StreamWriter sW = new System.IO.StreamWriter(linfo_file.ToString(), true);
+                        System.IO.StreamWriter sW = new System.IO.StreamWriter(linfo_file, true);
                         String lFechahoy = String.Format("{0:dd}/{0:MM}/{0:yyyy} {0:HH}:{0:mm}:{0:ss}", DateTime.Now);
                         String lcadena = String.Format("{0}\t\t{1}\t\t{2}", lcomando, "-->", lFechahoy);
                         sW.WriteLine(lcadena);
@@ -383,7 +382,7 @@ namespace garbeLix.Clases
                     String larchivo_error = System.Configuration.ConfigurationManager.AppSettings["archivo_error"].ToString();
 
                     String lruta_completa_error = lruta_archivo_error + larchivo_error;
-                    System.IO.StreamWriter sW = new System.IO.StreamWriter(lruta_completa_error.ToString(), true);
+                    System.IO.StreamWriter sW = new System.IO.StreamWriter(lruta_completa_error, true);
                     String lFechahoy = String.Format("{0:dd}/{0:MM}/{0:yyyy} {0:HH}:{0:mm}:{0:ss}", DateTime.Now);
                     String lcadena = String.Format("{0}\t\t{1}\t\t{2}", Ex.Message, "-->", lFechahoy);
                     sW.WriteLine(lcadena);
@@ -424,7 +423,7 @@ namespace garbeLix.Clases
                     string lArchivoError = lrutaInicial + larchivo_error;
                     try
                     {
-                        System.IO.StreamWriter sW = new System.IO.StreamWriter(lArchivoError.ToString(), true);
+                        System.IO.StreamWriter sW = new System.IO.StreamWriter(lArchivoError, true);
                         sW.WriteLine(String.Format("{0:dd}/{0:MM}/{0:yyyy} {0:HH}:{0:mm}:{0:ss}\t{1}", DateTime.Now, pError));
                         sW.Close();
                         sW = null;
@@ -444,7 +443,7 @@ namespace garbeLix.Clases
                     String larchivo_error = System.Configuration.ConfigurationManager.AppSettings["archivo_error"].ToString();
 
                     String lruta_completa_error = lruta_archivo_error + larchivo_error;
-                    System.IO.StreamWriter sW = new System.IO.StreamWriter(lruta_completa_error.ToString(), true);
+                    System.IO.StreamWriter sW = new System.IO.StreamWriter(lruta_completa_error, true);
                     String lFechahoy = String.Format("{0:dd}/{0:MM}/{0:yyyy} {0:HH}:{0:mm}:{0:ss}", DateTime.Now);
                     String lcadena = String.Format("{0}\t\t{1}\t\t{2}", Ex.Message, "-->", lFechahoy);
                     sW.WriteLine(lcadena);
